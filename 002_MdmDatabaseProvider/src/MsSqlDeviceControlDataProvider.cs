@@ -120,6 +120,23 @@ namespace Mdm.DatabaseProvider
             }
         }
 
+        /// <summary>
+        /// A ping marks the device connected; an unknown serial is ignored.
+        /// </summary>
+        public void DevicePing(string serial)
+        {
+            using var scope = serviceScopeFactory.CreateScope();
+            {
+                var deviceContext = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
+                var device = deviceContext.Devices.FirstOrDefault(d => d.Serial == serial);
+                if (device == null) return;
+                device.IsConnected = true;
+                deviceContext.Update(device);
+                deviceContext.SaveChanges();
+                _databaseChangesHandler.CreateEvent(device, DatabaseChangesHandler.DbChangeStatus.Modified);
+            }
+        }
+
         public Task<string?> GetDeviceIpFromSerial(string serial)
         {
             using var scope = serviceScopeFactory.CreateScope();

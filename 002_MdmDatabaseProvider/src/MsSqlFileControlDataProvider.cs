@@ -71,6 +71,23 @@ public class MsSqlFileControlDataProvider : IFileControlDataProvider
         }
     }
 
+    public Task DeleteFile(Guid id)
+    {
+        using (var scope = serviceScopeFactory.CreateScope())
+        {
+            var _dbContext =
+                scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
+            var file = _dbContext.Files.FirstOrDefault(f => f.Id == id);
+            // Soft delete, as DeleteApplicationRecord does for its files; an unknown id is a no-op.
+            if (file is not null)
+            {
+                file.DeletedOn = DateTime.Now;
+                _dbContext.SaveChanges();
+            }
+            return Task.CompletedTask;
+        }
+    }
+
     public Task<Application> GetApplication(Guid id)
     {
         using (var scope = serviceScopeFactory.CreateScope())
@@ -109,6 +126,18 @@ public class MsSqlFileControlDataProvider : IFileControlDataProvider
             _changesHandler.CreateEvent(application, DatabaseChangesHandler.DbChangeStatus.Added);
            return Task.CompletedTask;
         }
+    }
+
+    public Task RegisterApplication(Application application, List<Media> applicationMedia, Media thumbnail)
+    {
+        application.ApplicationMedia.AddRange(applicationMedia);
+        application.ApplicationMedia.Add(thumbnail);
+        return RegisterApplication(application);
+    }
+
+    public Task RegisterApplication(Application application, Media applicationMedia, Media thumbnail)
+    {
+        return RegisterApplication(application, new List<Media> { applicationMedia }, thumbnail);
     }
 
     public Task DeleteApplicationRecord(Guid id)

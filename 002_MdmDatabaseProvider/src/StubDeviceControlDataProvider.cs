@@ -28,7 +28,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.100",
             Serial = "2G0YC1ZG0801Q1",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             IsConnected = true,
             Packages = AndroidPackages,
             
@@ -38,7 +38,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.101",
             Serial = "2G0YC1ZG0803SK",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             Packages = AndroidPackages
         });
         
@@ -46,7 +46,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.102",
             Serial = "2G0YC1ZFB400WR",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             Packages = AndroidPackages
         });
         
@@ -54,7 +54,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.103",
             Serial = "2G0YC1ZG0900LL",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             Packages = AndroidPackages
         });
         
@@ -62,7 +62,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.104",
             Serial = "2G0YC1ZG0D00B5",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             Packages = AndroidPackages
         });
         
@@ -70,7 +70,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.105",
             Serial = "TestHeadset1",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             Packages = AndroidPackages
         });
         
@@ -78,7 +78,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.106",
             Serial = "TestHeadset2",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             Packages = AndroidPackages
         });
         
@@ -86,7 +86,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.107",
             Serial = "TestHeadset3",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             Packages = AndroidPackages
         });
         
@@ -94,7 +94,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
             Id = Guid.NewGuid(),
             Ip = "192.168.1.108",
             Serial = "TestHeadset4",
-            DeviceType = DeviceType.QuestHeadset,
+            DeviceType = DeviceType.Quest3,
             Packages = AndroidPackages
         });
         
@@ -205,7 +205,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
         if (d == null) return Task.CompletedTask;
         
         d.IsConnected = false;
-        d.DeviceStatus = DeviceStatusEnum.NotActive;
+        d.DeviceStatus = DeviceStatusEnum.Offline;
         
         return Task.CompletedTask;
     }

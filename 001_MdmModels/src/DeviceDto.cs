@@ -1,0 +1,9 @@
+using System;
+
+namespace Mdm.Dto
+{
+    public class DeviceDto
+    {
+        public Guid Id { get; set; }
+    }
+}
