@@ -21,9 +21,6 @@ public interface IDeviceControlDataProvider
     Task AdjustBatteryLevel(string serial, int batteryLevel);
     Task<string> GetSignalRConnectionId(string serial);
     Task UpdateSignalRConnectionId(string serial, string signalRConnectionId);
-    /// <summary>
-    /// The parameter is named connectionId here, while the stub names it serial.
-    /// </summary>
     Task RegisterInstallation(string connectionId, Guid appId);
     Task ClientDisconnected(string signalRConnectionId);
     Task<List<string>> GetDevicesWithoutClientId();

@@ -155,12 +155,15 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
 
     public Task ChangeDeviceStatus(string serial, DeviceStatusEnum statusEnum)
     {
-        throw new NotImplementedException();
+        Devices.Where(a => a.Serial == serial).First().DeviceStatus = statusEnum;
+        return Task.CompletedTask;
     }
 
     public Task DeleteDeviceRecord(Guid id)
     {
-        throw new NotImplementedException();
+        var d = Devices.FirstOrDefault(a => a.Id == id);
+        if (d != null) d.DeletedOn = DateTime.Now;
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -192,9 +195,15 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
         return Task.CompletedTask;
     }
 
-    public Task RegisterInstallation(string serial, Guid appId)
+    public Task RegisterInstallation(string connectionId, Guid appId)
     {
-        throw new NotImplementedException();
+        // As the database provider: the device by its connection id, the application by the id of its file.
+        var d = Devices.FirstOrDefault(a => a.SignalRConnectionId == connectionId);
+        var application = AndroidPackages.FirstOrDefault(a => a.ApplicationFile?.File?.Id == appId);
+        if (d == null || application == null || d.InstalledPackages.Contains(application)) return Task.CompletedTask;
+        d.InstalledPackages.Add(application);
+        d.DeviceStatus = DeviceStatusEnum.Online;
+        return Task.CompletedTask;
     }
 
     public Task ClientDisconnected(string signalRConnectionId)

@@ -44,7 +44,7 @@ public class StubFileControlDataProvider : IFileControlDataProvider
 
     public Task<List<Application>> GetAllApplication(bool includeDevices = false, bool includeInstalledDevices = false)
     {
-        throw new NotImplementedException();
+        return GetAllApplication();
     }
 
     public string GetFilePath(Guid id)
@@ -65,7 +65,9 @@ public class StubFileControlDataProvider : IFileControlDataProvider
 
     public Task DeleteFile(Guid id)
     {
-        throw new NotImplementedException();
+        var file = Files.FirstOrDefault(f => f.Id == id);
+        if (file != null) file.DeletedOn = DateTime.Now;
+        return Task.CompletedTask;
     }
     public Task<Application> GetApplication(Guid id)
     {
@@ -86,12 +88,14 @@ public class StubFileControlDataProvider : IFileControlDataProvider
 
     public Task RegisterApplication(Application application, List<Media> applicationMedia, Media thumbnail)
     {
-        throw new NotImplementedException();
+        application.ApplicationMedia.AddRange(applicationMedia);
+        application.ApplicationMedia.Add(thumbnail);
+        return RegisterApplication(application);
     }
 
     public Task RegisterApplication(Application application, Media applicationMedia, Media thumbnail)
     {
-        throw new NotImplementedException();
+        return RegisterApplication(application, new List<Media> { applicationMedia }, thumbnail);
     }
     
 
@@ -182,6 +186,7 @@ public class StubFileControlDataProvider : IFileControlDataProvider
 
     public Task AddApplicationToDevice(string SerialNo, Guid applicationId)
     {
-        throw new NotImplementedException();
+        // Every stub device takes the live Applications list as its Packages, so it already requires every application.
+        return Task.CompletedTask;
     }
 }
