@@ -14,7 +14,7 @@ public interface IDeviceControlDataProvider
     
     Task<Device> GetDevice(Guid id);
     Task<string> GetDeviceSerialFromIp(string ip);
-    Task<Guid> AddDeviceToDB(Device deviceDto);
+    Task<Guid> AddDeviceToDB(Device device);
     Task<List<Application>> GetRequiredPackages(string serial);
     Task ChangeDeviceStatus(string serial, DeviceStatusEnum statusEnum);
     Task DeleteDeviceRecord(Guid id);

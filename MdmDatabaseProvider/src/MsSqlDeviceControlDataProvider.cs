@@ -178,15 +178,15 @@ namespace Mdm.DatabaseProvider
         /// <summary>
         /// The Id read back after SaveChanges is the key assigned on insert.
         /// </summary>
-        public Task<Guid> AddDeviceToDB(Device Device)
+        public Task<Guid> AddDeviceToDB(Device device)
         {
             using var scope = serviceScopeFactory.CreateScope();
             {
                 var deviceContext = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
-                deviceContext.Add(Device);
+                deviceContext.Add(device);
                 deviceContext.SaveChanges();
-                _databaseChangesHandler.CreateEvent(Device, DatabaseChangesHandler.DbChangeStatus.Added);
-                return Task.FromResult(Device.Id);
+                _databaseChangesHandler.CreateEvent(device, DatabaseChangesHandler.DbChangeStatus.Added);
+                return Task.FromResult(device.Id);
             }
         }
 

@@ -38,9 +38,9 @@ public class MsSqlFileControlDataProvider : IFileControlDataProvider
                 scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
             // First throws when no application matches or it has no linked file name. For a
             // missing id this differs from GetApplication, which returns null.
-            var file = _dbContext.Applications.Where(a => a.Id == id).Select(a => a.ApplicationFile).Select(af => af.File)
+            var fileName = _dbContext.Applications.Where(a => a.Id == id).Select(a => a.ApplicationFile).Select(af => af.File)
                 .Select(f => f.FileName).First();
-            return Task.FromResult(file);
+            return Task.FromResult(fileName);
         }
     }
 
@@ -50,8 +50,7 @@ public class MsSqlFileControlDataProvider : IFileControlDataProvider
         {
             var _dbContext =
                 scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
-            var file = _dbContext.Files.Where(f => f.Id == id).Select(f => f.FilePath).First();
-            return file;
+            return _dbContext.Files.Where(f => f.Id == id).Select(f => f.FilePath).First();
         }
     }
 
@@ -107,9 +106,9 @@ public class MsSqlFileControlDataProvider : IFileControlDataProvider
         {
             var _dbContext =
                 scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
-            var application
+            var applications
                 = _dbContext.Applications.Where(a => ids.Contains(a.Id)).ToList();
-            return Task.FromResult(application);
+            return Task.FromResult(applications);
         }
     }
 

@@ -232,9 +232,9 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
     {
         // Devices marked connected that have no SignalR connection id recorded yet.
         var devices = Devices.Where(a => a.SignalRConnectionId == default && a.IsConnected);
-        var serialNo = devices.Select(a => a.Serial).ToList();
+        var serials = devices.Select(a => a.Serial).ToList();
         
-        return Task.FromResult(serialNo);
+        return Task.FromResult(serials);
     }
     
     public Task<List<string>> GetAllSerialNo()
