@@ -211,6 +211,12 @@ public class MsSqlFileControlDataProvider : IFileControlDataProvider
             // context. The Update call below attaches it, which lets SaveChanges write the new
             // device link.
             var application = GetApplication(applicationId).Result;
+            // An unknown application, or one the device already requires, is ignored as well, with no
+            // save and no event.
+            if (application is null || device.Packages.Any(p => p.Id == applicationId))
+            {
+                return Task.CompletedTask;
+            }
             device.Packages?.Add(application);
             _dbContext.Update(device);
             // Attaches the application loaded in another scope. Update marks the application and

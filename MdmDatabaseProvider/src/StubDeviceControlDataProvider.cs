@@ -189,6 +189,7 @@ public class StubDeviceControlDataProvider : IDeviceControlDataProvider
         // headset.
         var d = Devices.Where(a => a.Serial == serial).First();
         d.SignalRConnectionId = signalRConnectionId;
+        d.IsConnected = true;
         
         Console.WriteLine("Headset " + serial + " has connected with id: " + signalRConnectionId);
         

@@ -148,6 +148,9 @@ public class DatabaseProviderTests : IDisposable
         Assert.Equal(2, package.ApplicationMedia.Count(m => m.File != null));
         Assert.Null(await _devices.GetRequiredPackages("unknown"));
         Assert.Equal(new[] { (id, DbChangeStatus.Modified), (application.Id, DbChangeStatus.Modified) }, _events.TakeLast(2));
+
+        await _files.AddApplicationToDevice("Q1", application.Id);
+        Assert.Single(await _devices.GetRequiredPackages("Q1"));
     }
 
     [Fact]
